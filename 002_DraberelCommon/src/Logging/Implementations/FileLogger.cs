@@ -1,0 +1,48 @@
+using System.IO;
+
+namespace Draberel.Common.Logging.Implementations;
+public class FileLogger : FileLoggerBase
+{   
+    public FileLogger()
+    {
+    }
+
+    public FileLogger(string logPath, string logFileName)
+        : base(logPath, logFileName)
+    {
+    }
+
+    protected override bool FileExists(string path)
+    {
+        return File.Exists(path);
+    }
+
+    protected override long FileSize(string path)
+    {
+        // Length throws if the file does not exist.
+        return new FileInfo(path).Length;
+    }
+
+    protected override void FileDelete(string path)
+    {
+        File.Delete(path);
+    }
+
+    protected override void FileAppendAllText(string path, string contents)
+    {
+        File.AppendAllText(path, contents, System.Text.Encoding.UTF8);
+    }
+
+    protected override Stream OpenStreamForRead(string path)
+    {
+        // FileMode.Open throws if the file is missing, and without an access argument it requests
+        // read-write access.
+        return new FileStream(path, FileMode.Open);
+    }
+
+    protected override Stream OpenStreamForWrite(string path)
+    {
+        // FileMode.Create truncates an existing file to zero length, or creates it.
+        return new FileStream(path, FileMode.Create, FileAccess.Write);
+    }
+}
