@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Sytelix.Client.UWP.Terminal.Installer.Settings;
-using Sytelix.Client.UWP.Terminal.Installer.Settings.Scripts;
+using static Sytelix.Client.UWP.Terminal.Installer.Settings.Scripts;
 using System.Reflection;
 using Draberel.Common;
 using System.Diagnostics;
@@ -362,14 +362,16 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                                             pipeServer.PipeMessage += HandlePipeMessage;
                                             pipeServer.Listen(PipeMessages.SytelixClientPipeName);
 
+                                            // Extract resources
+                                            Utilities.ExtractResources();
+
                                             // Init client pipe
                                             currentPipe = new PipeClient();
                                             // Sent only after Listen, so replies from the visible
-                                            // installer find a listening pipe.
+                                            // installer find a listening pipe, and after the
+                                            // install files are unpacked, so no script runs
+                                            // before them.
                                             currentPipe.Send(PipeMessages.Type.ElevatedAppConnected, PipeMessages.SytelixServerPipeName);
-
-                                            // Extract resources
-                                            Utilities.ExtractResources();
                                         }
                                         catch (Exception ex)
                                         {

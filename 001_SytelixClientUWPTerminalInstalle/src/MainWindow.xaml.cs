@@ -1,7 +1,6 @@
 namespace Sytelix.Client.UWP.Terminal.Installer
 {
     using Settings;
-    using Draberel.Common.Linq;
     using Draberel.Common.Logging;
     using System;
     using System.ComponentModel;

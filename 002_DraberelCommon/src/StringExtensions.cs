@@ -109,13 +109,13 @@ namespace Draberel.Common
             if (string.IsNullOrEmpty(s))
                 return string.Empty;
             IEnumerable<string> primaryChars;
-            primaryChars = LanguagePrimaryCharacters.TryGetValue(languageIsoCode, out IEnumerable<string> ares) ? ares : null;
+            primaryChars = languageIsoCode != null && LanguagePrimaryCharacters.TryGetValue(languageIsoCode, out IEnumerable<string> ares) ? ares : null;
             string ret = string.Empty;
             if (primaryChars != null)
                 foreach (var item in primaryChars)
                     if (s.ToLower().StartsWith(item))
                         if (string.IsNullOrEmpty(ret) || ret.Length < item.Length)
-                            ret = UppercaseFirst(item);
+                            ret = item.UppercaseFirst();
             if (string.IsNullOrEmpty(ret))
             {
                 // Letters are uppercased and stripped of diacritics; digits and symbols are

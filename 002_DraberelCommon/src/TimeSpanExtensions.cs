@@ -13,8 +13,8 @@ namespace Draberel.Common
         /// </summary>
         public static string FormatTimeSpan(this TimeSpan timeSpan, string format = null, IFormatProvider formatProvider = null)
         {
-            // Hours come from the span rounded to whole minutes, midpoint away from zero, so
-            // 1:59:30 gives 2 hours.
+            // The span is rounded to whole minutes, midpoint away from zero, and formatted from
+            // that, so 1:59:30 gives 2:00.
             var temp = TimeSpan.FromMinutes(Math.Round(timeSpan.TotalMinutes, 0, MidpointRounding.AwayFromZero));
             // Absolute value, because the sign is only emitted through "[-]".
             int hrs = Math.Abs((int)temp.TotalHours);
@@ -38,7 +38,7 @@ namespace Draberel.Common
             }
             if (format != null && format.Contains("[-]"))
                 format = timeSpan < TimeSpan.Zero ? format.Replace("[-]", "\\-") : format.Replace("[-]", "");
-            return timeSpan.ToString(format, formatProvider);
+            return temp.ToString(format, formatProvider);
         }
 
         /// <summary>

@@ -19,6 +19,18 @@ namespace Draberel.Common.Logging
             Content = content;
         }
 
+        /// <summary>
+        /// withoutContent leaves Content null, for a caller that sets its own.
+        /// </summary>
+        public override LogObject Clone(bool withoutContent)
+        {
+            return new JsonLogObject(withoutContent ? null : Content)
+            {
+                Message = Message,
+                Exception = Exception
+            };
+        }
+
         public JToken ToJSON()
         {
             if (Content != null)

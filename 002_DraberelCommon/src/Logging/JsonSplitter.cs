@@ -193,6 +193,11 @@ namespace Draberel.Common.Logging
                     if (!alreadyAppended)
                         output.Append(next);
                 }
+
+                // What follows the last split point closes every container, so it is the last
+                // piece.
+                if (output.Length > 0)
+                    yield return JToken.Parse(output.ToString());
             }
         }
     }

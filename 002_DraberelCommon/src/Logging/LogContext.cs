@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
-using Draberel.Common.Extensions;
 
 namespace Draberel.Common.Logging
 {

@@ -891,7 +891,7 @@ namespace Draberel.Common.Logging
                 {
                     if (instance == null)
                     {
-                        if (Logger.loggerType == null)
+                        if (loggerType == null)
                         {
                             instance = new Implementations.DummyLogger();
                         }
