@@ -10,6 +10,7 @@ namespace Draberel.Common.Tests
         [Fact]
         public void CultureContextSetsAndRestoresTheCultures()
         {
+            using var callers = new CultureContext(CultureInfo.CurrentUICulture.Name, CultureInfo.CurrentCulture.Name);
             CultureInfo.CurrentUICulture = new CultureInfo("de-DE");
             CultureInfo.CurrentCulture = new CultureInfo("pl-PL");
             using (new CultureContext("cs", "no-such-culture"))

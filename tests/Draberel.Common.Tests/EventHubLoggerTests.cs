@@ -81,7 +81,7 @@ namespace Draberel.Common.Tests
 
             logger.Debug("ignored: debug is off");
             logger.Info("d");
-            logger.Fatal("e");
+            logger.Error("e");
             Assert.True(logger.Flush());
             Assert.Equal(new[] { "a", "b", "c", "d", "e" }, SentEvents().Select(e => (string)e["Message"]));
         }

@@ -214,10 +214,11 @@ namespace Draberel.Common.Tests
             }
 
             Assert.NotNull(archive);
-            using var gzip = new GZipStream(File.OpenRead(archive), CompressionMode.Decompress);
-            Assert.Contains(new string('a', 250), new StreamReader(gzip).ReadToEnd());
+            // The archiving holds the file lock, so this write waits until the archive is complete.
             logger.Info("restarted");
             Assert.DoesNotContain(new string('a', 250), LogText(logger));
+            using var gzip = new GZipStream(File.OpenRead(archive), CompressionMode.Decompress);
+            Assert.Contains(new string('a', 250), new StreamReader(gzip).ReadToEnd());
         }
 
         [Fact]
