@@ -72,9 +72,13 @@ namespace Draberel.Common
             else
             {
                 // Other reference types are filled in place by recursion, and that same instance
-                // is written back afterwards.
+                // is written back afterwards. A null current value, or JSON that is no object
+                // (null, an array), is deserialized whole instead.
                 value = propInfo.GetValue(target);
-                PopulateObject(value, updatedProperty.Value.GetRawText(), propType);
+                if (value == null || updatedProperty.Value.ValueKind != JsonValueKind.Object)
+                    value = JsonSerializer.Deserialize(updatedProperty.Value.GetRawText(), propType, options);
+                else
+                    PopulateObject(value, updatedProperty.Value.GetRawText(), propType, options);
             }
 
             propInfo.SetValue(target, value);

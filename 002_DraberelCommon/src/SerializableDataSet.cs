@@ -48,6 +48,9 @@ namespace Draberel.Common
                 }
                 return null;
             }
+            // The data contract serializer needs a setter; what it reads is dropped, because the
+            // schema always follows Definition, which is serialized too.
+            private set { }
         }
 
         [DataMember]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Draberel.Common.Attributes;
 using Draberel.Common.CommonUtilities;
 using Draberel.Common.Logging;
@@ -25,6 +27,7 @@ namespace Draberel.Common.Tests
             [ExpandoIgnore]
             public string Secret { get; set; } = "hidden";
             public List<Inner> Items { get; set; } = new List<Inner> { new Inner { Depth = 3 } };
+            public List<object> Tags { get; set; } = new List<object> { "a", 2, null };
         }
 
         private class FixedClock : DateTimeProvider
@@ -59,8 +62,9 @@ namespace Draberel.Common.Tests
             Assert.Equal(2, expando["Count"]);
             Assert.False(expando.ContainsKey("Secret"));
             Assert.Equal("kept", ((IDictionary<string, object>)expando["Inner"])["Name"]);
-            var item = (IDictionary<string, object>)((IEnumerable<System.Dynamic.ExpandoObject>)expando["Items"]).Single();
+            var item = (IDictionary<string, object>)((IEnumerable<object>)expando["Items"]).Single();
             Assert.Equal(3, item["Depth"]);
+            Assert.Equal(new object[] { "a", 2, null }, (IEnumerable<object>)expando["Tags"]);
         }
 
         [Fact]
@@ -74,6 +78,13 @@ namespace Draberel.Common.Tests
             Assert.Same(inner, target.Inner);
             Assert.Equal(5, inner.Depth);
             Assert.Equal("kept", inner.Name);
+
+            target.Inner = null;
+            JsonUtilities.PopulateObject(target, "{\"Inner\":{\"Depth\":\"6\"},\"Items\":[{\"Depth\":1},{\"Depth\":2}],\"Tags\":null}",
+                new JsonSerializerOptions { NumberHandling = JsonNumberHandling.AllowReadingFromString });
+            Assert.Equal(6, target.Inner.Depth);
+            Assert.Equal(new[] { 1, 2 }, target.Items.Select(i => i.Depth));
+            Assert.Null(target.Tags);
         }
 
         [Fact]
@@ -124,10 +135,26 @@ namespace Draberel.Common.Tests
             Assert.Equal(3, buffer.Count);
             Assert.Equal(new[] { "m1", "m2", "m3" }, new[] { buffer.Pop(), buffer.Pop(), buffer.Pop() }.Select(c => c.Message));
             Assert.Equal(0, buffer.Count);
+            for (int i = 0; i < 4; i++)
+                buffer.Add(new LogContext { Message = "w" + i });
+            buffer.BufferSize = 5;
+            Assert.Equal(3, buffer.Count);
+            Assert.Equal(new[] { "w1", "w2", "w3" }, new[] { buffer.Pop(), buffer.Pop(), buffer.Pop() }.Select(c => c.Message));
+            Assert.Null(buffer.Pop());
+            buffer.BufferSize = 3;
             buffer.Add(new LogContext { Message = "a" });
             buffer.Add(new LogContext { Message = "b" });
             buffer.BufferSize = 1;
             Assert.Equal(0, buffer.Count);
+        }
+
+        [Fact]
+        public void LogContextCloneKeepsItsFields()
+        {
+            var context = new LogContext { LogType = LogType.Warn, Message = "m", Method = "Run", StackTrace = "at Run()", Ignore = true, LogObject = new JsonLogObject(new { A = 1 }) };
+            var clone = context.Clone(true);
+            Assert.Equal(new object[] { LogType.Warn, "m", "Run", "at Run()", true }, new object[] { clone.LogType, clone.Message, clone.Method, clone.StackTrace, clone.Ignore });
+            Assert.Null(((JsonLogObject)clone.LogObject).Content);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Azure.Messaging.EventHubs;
 using Draberel.Common.Logging;
 using Draberel.Common.Logging.Implementations;
@@ -125,6 +126,23 @@ namespace Draberel.Common.Tests
             Assert.All(pieces.Skip(1), p => Assert.Equal("[continued] big order", (string)p["Message"]));
             Assert.Equal("big", (string)pieces[0]["Content"]["Order"]);
             Assert.Equal(Enumerable.Range(0, 6000), pieces.SelectMany(p => p["Content"]["Items"]).Select(i => (int)i["Id"]));
+        }
+
+        [Fact]
+        public async Task SplitPieceOverTheLimitIsDroppedAndLoggingGoesOn()
+        {
+            logger.SplitJsonContent = true;
+            var logged = Task.Run(() =>
+            {
+                logger.Info(new JsonLogObject(new { Items = new[] { new string('x', EventHubLogger.MaxMessageSize), "y" } }) { Message = "big" });
+                logger.Info("after");
+                return logger.Flush();
+            });
+
+            Assert.Same(logged, await Task.WhenAny(logged, Task.Delay(30000)));
+            Assert.True(await logged);
+            Assert.Equal(new[] { "y" }, SentEvents().First()["Content"]["Items"].Select(i => (string)i));
+            Assert.Equal("after", (string)SentEvents().Last()["Message"]);
         }
 
         [Fact]

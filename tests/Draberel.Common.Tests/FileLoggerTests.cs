@@ -94,6 +94,7 @@ namespace Draberel.Common.Tests
             logger.Info(log => log("callback info"));
             logger.LogVerbosity = LogVerbosity.Error;
             logger.Info("hidden info");
+            logger.Trace("hidden trace", true);
             logger.Error("an error");
             logger.LogVerbosity = LogVerbosity.None;
             logger.Fatal("dropped fatal");
@@ -219,6 +220,20 @@ namespace Draberel.Common.Tests
             Assert.DoesNotContain(new string('a', 250), LogText(logger));
             using var gzip = new GZipStream(File.OpenRead(archive), CompressionMode.Decompress);
             Assert.Contains(new string('a', 250), new StreamReader(gzip).ReadToEnd());
+        }
+
+        [Fact]
+        public void EntriesStayQueuedWhileTheLogDirectoryIsMissing()
+        {
+            var logger = NewLogger();
+            logger.Info("first");
+            Assert.True(logger.Flush());
+            Directory.Delete(dir.Path, true);
+
+            logger.Info("second");
+            Assert.False(logger.Flush());
+            Directory.CreateDirectory(dir.Path);
+            Assert.Contains("INFO second", LogText(logger));
         }
 
         [Fact]

@@ -43,6 +43,7 @@ namespace Draberel.Common.Tests
 
             await teams.SendNotification(null, "plain", buttonText: "Open", themeColor: "FF0000");
             await teams.SendNotification("t", "s", new List<(string, string)>(), buttonUrl: "http://127.0.0.1/x");
+            await teams.SendNotification("say \"hi\"", @"C:\logs");
 
             foreach (var request in receiver.Requests)
             {
@@ -52,6 +53,8 @@ namespace Draberel.Common.Tests
             }
             Assert.Equal("FF0000", (string)JObject.Parse(receiver.Requests[0].Body)["themeColor"]);
             Assert.Equal("", (string)JObject.Parse(receiver.Requests[0].Body)["summary"]);
+            Assert.Equal("say \"hi\"", (string)JObject.Parse(receiver.Requests[2].Body)["summary"]);
+            Assert.Equal(@"C:\logs", (string)JObject.Parse(receiver.Requests[2].Body)["sections"][0]["activitySubtitle"]);
         }
 
         [Fact]

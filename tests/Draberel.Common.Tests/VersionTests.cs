@@ -44,6 +44,8 @@ namespace Draberel.Common.Tests
         [Theory]
         [InlineData("1.2", "1.4", 2, true)]
         [InlineData("1.2", "1.5", 2, false)]
+        [InlineData("1.9", "1.10", 1, true)]
+        [InlineData("1.9", "2.0", 2, false)]
         [InlineData("1", "1.0", 2, false)]
         [InlineData("1.x", "1.0", 2, false)]
         [InlineData(null, "1.0", 2, false)]
@@ -57,6 +59,7 @@ namespace Draberel.Common.Tests
         {
             Assert.Equal(10203, new Version(1, 2, 3, 4).ToInt32());
             Assert.Equal(1002003, new Version(1, 2, 3).ToInt32(1000));
+            Assert.Equal(10200, new Version(1, 2).ToInt32());
         }
     }
 }

@@ -240,13 +240,16 @@ namespace Draberel.Common.CommonUtilities
                 if (sl1.Count() < 2 || sl2.Count() < 2)
                     return false;
 
-                // The first two parts are joined as text before parsing. With
-                // numberOfMinorVersions 2, "1.2" and "1.4" give 12 and 14, a difference of 2, so
-                // they are compatible.
-                var majorDbVersion = int.Parse(sl1[0] + sl1[1]);
-                var majorCliVersion = int.Parse(sl2[0] + sl2[1]);
+                // The major parts must be equal and the minor parts differ by at most
+                // numberOfMinorVersions. With 2, "1.2" and "1.4" are compatible, "1.9" and "2.0"
+                // are not.
+                if (int.Parse(sl1[0]) != int.Parse(sl2[0]))
+                    return false;
 
-                return Math.Abs(majorCliVersion - majorDbVersion) <= numberOfMinorVersions;
+                var minorDbVersion = int.Parse(sl1[1]);
+                var minorCliVersion = int.Parse(sl2[1]);
+
+                return Math.Abs(minorCliVersion - minorDbVersion) <= numberOfMinorVersions;
             }
             catch
             {
@@ -487,8 +490,8 @@ namespace Draberel.Common.CommonUtilities
         }
 
         /// <summary>
-        /// Value types and strings pass through unchanged. Other enumerables become sequences of
-        /// ExpandoObject, and other objects are converted recursively.
+        /// Value types and strings pass through unchanged. Other enumerables become sequences whose
+        /// objects are ExpandoObjects, and other objects are converted recursively.
         /// </summary>
         private static object GetValueOrExpandoObject(object obj, PropertyInfo property)
         {
@@ -507,13 +510,16 @@ namespace Draberel.Common.CommonUtilities
 
         /// <summary>
         /// Lazy: items are converted only while enumerating, and each enumeration rereads the
-        /// source and builds new objects.
+        /// source and builds new objects. Nulls, value types and strings pass through unchanged.
         /// </summary>
-        private static IEnumerable<ExpandoObject> ToExpandoCollection(IEnumerable enumerable)
+        private static IEnumerable<object> ToExpandoCollection(IEnumerable enumerable)
         {
             IEnumerator enumerator = enumerable.GetEnumerator();
             while (enumerator.MoveNext())
-                yield return ConvertToExpandoObject(enumerator.Current);
+            {
+                var item = enumerator.Current;
+                yield return item == null || item.GetType().IsValueType || item is string ? item : ConvertToExpandoObject(item);
+            }
         }
         
         /// <summary>

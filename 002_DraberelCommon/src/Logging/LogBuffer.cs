@@ -28,12 +28,24 @@ namespace Draberel.Common.Logging
                 lock (this)
                 {
                     // Shrinking below the current count discards every held entry rather than
-                    // trimming.
-                    if (Count > value)
+                    // trimming. Otherwise the held entries move to the front in order, so the
+                    // indices fit the new size.
+                    int count = Count;
+                    if (count > value)
                     {
                         _loIndex = 0;
                         _hiIndex = 0;
                         _full = false;
+                    }
+                    else
+                    {
+                        var held = new LogContext[_buffer.Length];
+                        for (int i = 0; i < count; i++)
+                            held[i] = _buffer[(_loIndex + i) % _bufferSize];
+                        _buffer = held;
+                        _loIndex = 0;
+                        _hiIndex = count % value;
+                        _full = count == value;
                     }
 
                     _bufferSize = value;

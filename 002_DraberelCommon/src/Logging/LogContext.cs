@@ -53,9 +53,12 @@ namespace Draberel.Common.Logging
             clone.LogType = LogType;
             clone.Message = Message;
             clone.Class = Class;
+            clone.Method = Method;
             clone.Assembly = Assembly;
+            clone.StackTrace = StackTrace;
             clone.Exception = Exception;
             clone.TimeStamp = TimeStamp;
+            clone.Ignore = Ignore;
             // LogObject is cloned with withoutContent. The other fields are copied by reference.
             clone.LogObject = LogObject.Clone(withoutContent);
 

@@ -99,7 +99,13 @@ namespace Draberel.Common.Logging
 
         public void Trace(string message, bool stackTrace)
         {
-            SaveLogMessage(PrepareContext(LogType.Trace, null, stackTrace, message));
+            if (!LogVerbosity.Equals(LogVerbosity.None))
+            {
+                if (LogVerbosity.HasFlag(LogVerbosity.Trace))
+                {
+                    SaveLogMessage(PrepareContext(LogType.Trace, null, stackTrace, message));
+                }
+            }
         }
 
         private void TraceInternal(string message)

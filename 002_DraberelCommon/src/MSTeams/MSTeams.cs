@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace Draberel.Common.MSTeams
@@ -11,14 +12,21 @@ namespace Draberel.Common.MSTeams
         private readonly string webhookUrl;
 
         /// <summary>
+        /// One client for every notification, so repeated sends reuse its connections.
+        /// </summary>
+        private static readonly HttpClient httpClient = new HttpClient();
+
+        /// <summary>
         /// MessageCard payload template; brace placeholders are filled by string replacement, not
-        /// JSON serialization.
+        /// JSON serialization, with each text escaped as JSON string content.
         /// </summary>
         private const string MSTeamsNotification =
         "{\"@type\": \"MessageCard\", \"@context\": \"http://schema.org/extensions\",\"themeColor\": \"{themeColor}\", \"summary\": \"{title}\",\"sections\": [{\"activityTitle\": \"{title}\", \"activitySubtitle\": \"{subtitle}\",{facts}\"markdown\": true }]{potentialAction}}";
 
         public async Task<HttpResponseMessage> SendNotification(string title, string subtitle, List<(string, string)> facts = null, string buttonText = null, string buttonUrl = null, string themeColor = null)
         {
+            string Escape(string text) => JsonEncodedText.Encode(text ?? string.Empty).ToString();
+
             string currFacts = null;
             string strAction = null;
             if (string.IsNullOrEmpty(themeColor))
@@ -28,9 +36,7 @@ namespace Draberel.Common.MSTeams
             {
                 foreach (var item in facts)
                 {
-                    // Names and values are inserted without JSON escaping, so they must already be
-                    // valid JSON string content.
-                    var currFact = "{\"name\": \"" + item.Item1 + "\", \"value\": \"" + item.Item2 + "\"}";
+                    var currFact = "{\"name\": \"" + Escape(item.Item1) + "\", \"value\": \"" + Escape(item.Item2) + "\"}";
                     if (currFacts == null)
                         currFacts = currFact;
                     else
@@ -46,15 +52,14 @@ namespace Draberel.Common.MSTeams
             if (!string.IsNullOrEmpty(buttonText) && !string.IsNullOrEmpty(buttonUrl))
             {
                 strAction = ",\"potentialAction\": [{\"@type\": \"OpenUri\", \"name\": \"{buttonText}\", \"targets\": [{ \"os\": \"default\", \"uri\": \"{buttonUrl}\" }]}]";
-                strAction = strAction.Replace("{buttonUrl}", buttonUrl).Replace("{buttonText}", buttonText);
+                strAction = strAction.Replace("{buttonUrl}", Escape(buttonUrl)).Replace("{buttonText}", Escape(buttonText));
             }
 
-            var json = MSTeamsNotification.Replace("{title}", title ?? string.Empty)
-                .Replace("{subtitle}", subtitle ?? string.Empty)
+            var json = MSTeamsNotification.Replace("{title}", Escape(title))
+                .Replace("{subtitle}", Escape(subtitle))
                 .Replace("{facts}", currFacts)
                 .Replace("{potentialAction}", strAction)
                 .Replace("{themeColor}", themeColor);
-            HttpClient httpClient = new HttpClient();
             var dataAsString = new StringContent(json, Encoding.UTF8, "application/json");
             // Non-success status codes come back in the response rather than as exceptions; the
             // caller owns the returned response.

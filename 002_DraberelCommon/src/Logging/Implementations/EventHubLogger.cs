@@ -350,11 +350,6 @@ namespace Draberel.Common.Logging.Implementations
                                                 isFirst = false;
 
                                                 eventData = PrepareEventData(logContext, eventHubLogContext, cancellationToken);
-
-                                                // The result is ignored. Pieces that do not fit go
-                                                // to the overflow tail and are sent in later
-                                                // batches.
-                                                _pendingData.AppendEventData(eventData);
                                             }
                                             else
                                             {
@@ -363,8 +358,20 @@ namespace Draberel.Common.Logging.Implementations
                                                 (itemLogContext.LogObject as JsonLogObject).Content = item;
 
                                                 eventData = PrepareEventData(itemLogContext, eventHubLogContext, cancellationToken);
+                                            }
 
+                                            // The result is ignored. Pieces that do not fit go
+                                            // to the overflow tail and are sent in later
+                                            // batches. A piece still over the limit with its
+                                            // envelope could never be sent, so it is dropped
+                                            // as an unsplit entry is.
+                                            if (eventData.Length < MaxMessageSize)
+                                            {
                                                 _pendingData.AppendEventData(eventData);
+                                            }
+                                            else
+                                            {
+                                                LogOutsideEventHubLogger($"Unable to send eventhub message piece. Message size exceeded limit: {logContext.Message}");
                                             }
                                         }
 
@@ -824,10 +831,10 @@ namespace Draberel.Common.Logging.Implementations
                     else
                     {
                         // The delay uses the run's token, so cancelling the run also ends the
-                        // delay. Afterwards the run is cancelled regardless, and unsent entries
+                        // delay. Afterwards this run is cancelled regardless, and unsent entries
                         // stay buffered for the next run.
                         Task.WaitAny(task, Task.Delay(timeout, cancellationTokenSource.Token));
-                        _cancellationTokenSource.Cancel(true);
+                        cancellationTokenSource.Cancel(true);
                     }
                 }
             }

@@ -35,9 +35,9 @@ public class FileLogger : FileLoggerBase
 
     protected override Stream OpenStreamForRead(string path)
     {
-        // FileMode.Open throws if the file is missing, and without an access argument it requests
-        // read-write access.
-        return new FileStream(path, FileMode.Open);
+        // FileMode.Open throws if the file is missing. Read access alone, sharing writes, so a
+        // read-only file or one another process writes to can still be read.
+        return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
     }
 
     protected override Stream OpenStreamForWrite(string path)

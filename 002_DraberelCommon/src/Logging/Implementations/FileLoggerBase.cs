@@ -400,10 +400,13 @@ namespace Draberel.Common.Logging.Implementations
                                 directoryCreateTried = true;
                             }
                         }
+                        else
+                        {
+                            throw;
+                        }
                     }
 
-                    // Added even when the write above ended in the swallowed
-                    // DirectoryNotFoundException.
+                    // Added only once the batch is written.
                     logFileSize += fileContent.Length;
                 }
             }
