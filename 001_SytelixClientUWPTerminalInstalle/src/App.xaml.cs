@@ -215,8 +215,8 @@ namespace Sytelix.Client.UWP.Terminal.Installer
 
         /// <summary>
         /// Acts only while the manager is still in the News state. Uninstall runs the scripts
-        /// backwards from the last index, install runs forwards from 0; with no scripts the state
-        /// changes but nothing is started.
+        /// backwards from the last index, install runs forwards from 0; with no scripts nothing is
+        /// started and the manager is Finished at once.
         /// </summary>
         void SilentInstall(InstallManager manager)
         {
@@ -249,6 +249,10 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                                 manager.RunScriptAsync();
                             }
                         }                       
+                        if (Scripts.Scripts.Count == 0)
+                        {
+                            manager.InstallState = InstallationState.Finished;
+                        }
                         break;
                     }
             }
@@ -280,12 +284,14 @@ namespace Sytelix.Client.UWP.Terminal.Installer
         {
             AppDomain.CurrentDomain.UnhandledException += OnAppUnhandledException;
             mutex = CreateSingleInstanceMutex(e.Args);
+            bool ownsMutex = false;
             try
             {
                 // A zero timeout makes this a test, not a wait: a second instance goes straight to
                 // the message below instead of blocking.
                 if (mutex.WaitOne(TimeSpan.Zero, true))
                 {
+                    ownsMutex = true;
                     // Process-wide setting that turns off hardware rendering for every window; it
                     // is set here before any window is created.
                     RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
@@ -326,9 +332,10 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                                     Logger.Instance.Debug("Run installer as Current user");
                                     
                                     RestartManager.RunAsDesktopUser(Assembly.GetEntryAssembly().Location);
-                                    // Shutdown returns to this method; the remaining arguments and
-                                    // the rest of OnStartup are still processed.
+                                    // Shutdown returns to this method, so it returns at once: the
+                                    // restarted copy does the uninstall.
                                     Current.Shutdown();
+                                    return;
                                 }
                                 if (CheckIfParamExists(e.Args[i], "-pipe"))
                                 {
@@ -383,7 +390,7 @@ namespace Sytelix.Client.UWP.Terminal.Installer
 
                                             // The raw exception text is sent here, unlike script
                                             // failures, which send a localization key.
-                                            currentPipe.Send(PipeMessages.Type.ErrorMessage, ex.Message);
+                                            currentPipe.Send(PipeMessages.Type.ErrorMessage, ex.Message, PipeMessages.SytelixServerPipeName);
                                         }                                        
                                     }
                                 }
@@ -478,6 +485,7 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                             // ends quietly.
                             try { MessageBox.Show("Only 64-bit operating system is supported!", "Sytelix Installer", MessageBoxButton.OK); }
                             catch { }
+                            Current.Shutdown();
                         }
 
                     }
@@ -485,6 +493,7 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                     {
                         try { MessageBox.Show(".NET Framework Version 4.5.2 or later is required to run this installer!", "Sytelix Installer", MessageBoxButton.OK); }
                         catch { }
+                        Current.Shutdown();
 
                     }
                 }
@@ -492,11 +501,17 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                 {
                      try { MessageBox.Show("Only one instance of the program can run at a time!", "Sytelix Installer", MessageBoxButton.OK); }
                      catch { }
+                     // No window is opened, so nothing else would end this instance.
+                     Current.Shutdown();
                 }
             }
             finally
             {
-                mutex.ReleaseMutex();
+                // Only the instance that took the mutex may release it.
+                if (ownsMutex)
+                {
+                    mutex.ReleaseMutex();
+                }
             }
         }
 

@@ -117,8 +117,7 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                 scriptRunning = true;
             }
 
-            // Sent on the caller's thread, since the window clears its error area directly; a
-            // cancellation keeps its message.
+            // A cancellation keeps its message.
             if (InstallState != InstallationState.Reverting)
             {
                 Forward(MessageType.ClearMessage);

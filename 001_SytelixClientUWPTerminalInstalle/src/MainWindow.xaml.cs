@@ -155,10 +155,13 @@ namespace Sytelix.Client.UWP.Terminal.Installer
 
         private void ClearError()
         {
-            ErrorText.Content = "";
-            ErrorDetailText.Content = "";
-            UnsupportedOSHyperLink.Visibility = Visibility.Collapsed;
-            ErrorHyperlink.Visibility = Visibility.Collapsed;
+            RunInUIThread(() =>
+            {
+                ErrorText.Content = "";
+                ErrorDetailText.Content = "";
+                UnsupportedOSHyperLink.Visibility = Visibility.Collapsed;
+                ErrorHyperlink.Visibility = Visibility.Collapsed;
+            });
         }
 
         /// <summary>
