@@ -404,14 +404,14 @@ namespace Sytelix.Client.UWP.Terminal.Installer
 
                             if (SilentMode)
                             {
-                                Boolean _attachedToConsole = false;
+                                bool consoleAllocated = false;
 
                                 // -1 attaches to the console of the parent process. If there is
                                 // none, a new console is allocated instead, and the flag records
                                 // that case so only a console created here is freed.
                                 if (!AttachConsole(-1))
                                 {
-                                    _attachedToConsole = true;
+                                    consoleAllocated = true;
                                     AllocConsole();
                                 }
                                 try
@@ -446,7 +446,7 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                                 {
                                     // True only when a console was allocated here; freeing it
                                     // closes that window.
-                                    if (_attachedToConsole)
+                                    if (consoleAllocated)
                                     {
                                         FreeConsole();
                                     }

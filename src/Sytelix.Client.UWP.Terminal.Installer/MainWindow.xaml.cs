@@ -325,7 +325,7 @@ namespace Sytelix.Client.UWP.Terminal.Installer
                     // Option values are passed as PowerShell boolean literals in strings. ?? binds
                     // tighter than ?:, so an indeterminate (null) checkbox reads as false: null →
                     // default(bool) → "$false".
-                    installManager.FinishInstallation($@"{Path.Combine(App.InstallDirectory, App.AppDirectory, App.InstallFolder, App.AfterInstallOptionFileName)}", new System.Collections.Generic.Dictionary<string, string>
+                    installManager.FinishInstallation(Path.Combine(App.InstallDirectory, App.AppDirectory, App.InstallFolder, App.AfterInstallOptionFileName), new System.Collections.Generic.Dictionary<string, string>
                     {
                         {"CreateShortcut", CreateDesktopShortcut.IsChecked ?? default(bool)?"$true":"$false" },
                         {"RunAppx",  RunAfterFinish.IsChecked ?? default(bool)?"$true":"$false"},
@@ -406,7 +406,7 @@ namespace Sytelix.Client.UWP.Terminal.Installer
             // This check runs only for App.Server sessions that are not RunAsUninstaller.
             if (App.Server && !App.RunAsUninstaller)
             {
-                string pkgPath = $"{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Packages\B158BDD8.SytelixTerminal_kaaqb1ec1n05t")}";
+                string pkgPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Packages\B158BDD8.SytelixTerminal_kaaqb1ec1n05t");
                 if (Directory.Exists(pkgPath))
                 {
                     InstallButton.IsEnabled = false;

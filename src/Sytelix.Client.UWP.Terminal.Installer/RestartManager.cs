@@ -13,7 +13,7 @@ namespace Sytelix.Client.UWP.Terminal.Installer
     {
         private const uint PROCESS_QUERY_INFORMATION = 0x0400;
         private const uint TOKEN_DUPLICATE = 0x0002;
-        private const uint TOKEN_PRIMARY_ACCESS = 0x0001 | 0x0002 | 0x0008 | 0x0080 | 0x0100; // assign primary, duplicate, query, adjust default, adjust session id
+        private const uint TOKEN_PRIMARY_ACCESS = 0x0001 | TOKEN_DUPLICATE | 0x0008 | 0x0080 | 0x0100; // assign primary, duplicate, query, adjust default, adjust session id
         private const int SecurityImpersonation = 2;
         private const int TokenPrimary = 1;
 
