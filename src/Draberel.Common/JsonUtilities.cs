@@ -49,7 +49,7 @@ namespace Draberel.Common
             JsonSerializerOptions options = null) where T : class
         {
             // Properties are looked up on T, not on the runtime type of target.
-            OverwriteProperty((object)target, updatedProperty, typeof(T), options);
+            OverwriteProperty(target, updatedProperty, typeof(T), options);
         }
 
         private static void OverwriteProperty(object target, JsonProperty updatedProperty, Type type,

@@ -108,8 +108,7 @@ namespace Draberel.Common
         {
             if (string.IsNullOrEmpty(s))
                 return string.Empty;
-            IEnumerable<string> primaryChars;
-            primaryChars = languageIsoCode != null && LanguagePrimaryCharacters.TryGetValue(languageIsoCode, out IEnumerable<string> ares) ? ares : null;
+            IEnumerable<string> primaryChars = languageIsoCode != null && LanguagePrimaryCharacters.TryGetValue(languageIsoCode, out IEnumerable<string> languageCharacters) ? languageCharacters : null;
             string ret = string.Empty;
             if (primaryChars != null)
                 foreach (var item in primaryChars)

@@ -6,7 +6,7 @@ namespace Draberel.Common.CommonUtilities
     {
         public static DateTime MinSqlDateTime
         {
-            get { return new DateTime(1800,1,1);}
+            get { return CommonUtilities.Constants.MinSqlServerDateTime;}
         }
         /// <summary>
         /// Anything whose ToString is empty counts, e.g. "".

@@ -78,7 +78,7 @@ namespace Draberel.Common.Logging
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private int Next(int index)
         {
-            return (index += 1) % _bufferSize;
+            return (index + 1) % _bufferSize;
         }
 
         public void Add(LogContext context)

@@ -541,17 +541,17 @@ namespace Draberel.Common.Logging.Implementations
                                             // not so much overhead to do it for each stream, right ?
                                             BlobContainerClient blobContainerClient = new BlobContainerClient(streamBlobStorageConnectionUri);
 
-                                            string folderName = null;
+                                            string blobName = null;
                                             if (string.IsNullOrEmpty(logObjectStreamAttribute.FolderName))
                                             {
-                                                folderName = logObjectStreamAttribute.GetFileName(guid, propertyName);
+                                                blobName = logObjectStreamAttribute.GetFileName(guid, propertyName);
                                             }
                                             else
                                             {
-                                                folderName = logObjectStreamAttribute.FolderName + "/" + logObjectStreamAttribute.GetFileName(guid, propertyName);
+                                                blobName = logObjectStreamAttribute.FolderName + "/" + logObjectStreamAttribute.GetFileName(guid, propertyName);
                                             }
 
-                                            BlobClient blobClient = blobContainerClient.GetBlobClient(folderName);
+                                            BlobClient blobClient = blobContainerClient.GetBlobClient(blobName);
 
                                             // Upload the stream content
                                             using (MemoryStream stream = new MemoryStream(buffer))

@@ -436,10 +436,9 @@ namespace Draberel.Common.Logging.Implementations
                         buffer.Add(ctx);
                     }
 
-                    SafeCancellationTokenSource cts;
                     // Starts the background writer only if none is running. The token source is
                     // not needed here.
-                    ProcessBuffer(out cts);
+                    ProcessBuffer(out _);
                 }
 
                 // The events fire on the caller's thread, usually before the entry reaches the
